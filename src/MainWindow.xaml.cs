@@ -401,6 +401,7 @@ public partial class MainWindow : Window
             _gamePath = path;
             GamePathTextBox.Text = path;
             Log("Vybráno: " + path);
+            InstallButton.IsEnabled = false;
 
             var dataFolder = _gameDetector.GetDataFolderPath(path, _config!.Data!);
             if (dataFolder != null)
@@ -468,6 +469,7 @@ public partial class MainWindow : Window
         {
             SetStatus("Instalace selhala!", false);
             Log("ERROR: " + ex.Message);
+            InstallButton.IsEnabled = true;
         }
         finally
         {
