@@ -1,7 +1,3 @@
-using System.Runtime;
-using System.Runtime.ConstrainedExecution;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
 using System.Windows;
 namespace SimpleFriend
 {
