@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         {
             if (result.Found && result.Path != null)
             {
-                _gamePath = result.Path!;
+                _gamePath = result.Path;
                 GamePathTextBox.Text = result.Path;
                 SetStatus("Hra nalezena (" + result.Source + ")", true);
                 Log("Hra nalezena: " + result.Path);
@@ -288,7 +288,7 @@ public partial class MainWindow : Window
                         // A per-file DataPath overrides the shared data folder. Without it the
                         // file is resolved under the config's Data folder.
                         var dataPath = fe.DataPath ?? _config.Data!;
-                        var fullPath = Path.Combine(result.Path!, dataPath, fe.TargetFile);
+                        var fullPath = Path.Combine(result.Path, dataPath, fe.TargetFile);
                         if (File.Exists(fullPath))
                         {
                             Log("✓ " + (fe.Label ?? fe.Format) + ": " + fe.TargetFile);
@@ -319,13 +319,13 @@ public partial class MainWindow : Window
                 else
                 {
                     // Single-file: ověř target
-                    var dataFolder = _gameDetector.GetDataFolderPath(result.Path!, _config.Data!);
+                    var dataFolder = _gameDetector.GetDataFolderPath(result.Path, _config.Data!);
                     // If the configured data folder is missing, the fallback takes the first
                     // *_Data folder in the game directory.
                     if (dataFolder == null)
                     {
                         // Auto-detekce _Data složky
-                        var detectedDataFolder = FindDataFolder(result.Path!);
+                        var detectedDataFolder = FindDataFolder(result.Path);
                         if (detectedDataFolder != null)
                         {
                             var detectedName = Path.GetFileName(detectedDataFolder);
